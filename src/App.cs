@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -129,11 +130,17 @@ internal static class App {
         try { using (FileStream dst = File.Create(target)) src.CopyTo(dst); } catch { }
       }
     }
-    // Touching a WebView2 Core type here goes through AssemblyResolve, so it must come after the
+    // Touching a WebView2 Core type goes through AssemblyResolve, so it must come after the
     // dlls are written to Bin. The loader folder has to be set before any WebView2 environment is
     // created.
-    try { Microsoft.Web.WebView2.Core.CoreWebView2Environment.SetLoaderDllFolderPath(Bin); }
+    try { LoaderPath(); }
     catch { }
+  }
+
+  // Ayrı yöntem: JIT, Core türünü Unpack derlenirken değil, dll'ler yazıldıktan sonra yükler.
+  [MethodImpl(MethodImplOptions.NoInlining)]
+  private static void LoaderPath() {
+    Microsoft.Web.WebView2.Core.CoreWebView2Environment.SetLoaderDllFolderPath(Bin);
   }
 
   public static Bitmap Res(string n) {
