@@ -130,7 +130,7 @@ internal static class App {
         try { using (FileStream dst = File.Create(target)) src.CopyTo(dst); } catch { }
       }
     }
-    // Touching a WebView2 Core type goes through AssemblyResolve, so it must come after the
+    // Touching a WebView2 Core type here goes through AssemblyResolve, so it must come after the
     // dlls are written to Bin. The loader folder has to be set before any WebView2 environment is
     // created.
     try { LoaderPath(); }

@@ -11,8 +11,8 @@ using System.Windows.Forms;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2PermissionKind { UnknownPermission, Microphone, Camera, ClipboardRead = 6 }
-    public enum CoreWebView2PermissionState { Default, Allow, Deny }
+    public enum CoreWebView2PermissionKind { Microphone = 1, Camera, ClipboardRead = 6 }
+    public enum CoreWebView2PermissionState { Default, Allow }
     public enum CoreWebView2CapturePreviewImageFormat { Png, Jpeg }
 
     public class CoreWebView2Environment
@@ -73,7 +73,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         readonly Control view;
-        public readonly CoreWebView2Settings Settings = new CoreWebView2Settings();
+        public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public readonly List<string> Scripts = new List<string>();   // sayfaya gönderilen betikler
         public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -22,7 +21,6 @@ public class BubbleTests
         Assert.True(panel.Visible);   // sürükleme tıklama sayılmaz
         Assert.Equal(b.Left - 6, panel.Right);
 
-        Application.DoEvents();
         Ui.Mouse(b, "OnMouseDown", 10, 10); Ui.Mouse(b, "OnMouseUp", 10, 10);
         Assert.False(panel.Visible);
     }
