@@ -69,6 +69,7 @@ public class BubbleTests
         Assert.False(App.Autostart());
         Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\WelteMex"));
         Assert.True(b.IsDisposed);   // Application.Exit
+        Application.DoEvents();      // Exit'in çıkış iletisini tüketir: sonraki ileti kutuları açılabilsin
         for (int t = 0; t < 50 && Directory.Exists(App.Home); t++) System.Threading.Thread.Sleep(100);
         Assert.False(Directory.Exists(App.Home));   // stubs/cmd.exe 2 sn sonra siler
     }
