@@ -40,11 +40,12 @@ internal static class App {
     Application.SetCompatibleTextRenderingDefault(false);
 
     bool first;
-    // Self-test uses its own mutex name, so it can run beside an installed copy without stopping
-    // it or signalling it.
-    var mtx = new Mutex(true, SelfTest != null ? "WelteMexDesktopTest" : "WelteMexDesktop", out first);
-    var showEv = new EventWaitHandle(false, EventResetMode.AutoReset, "WelteMexDesktopShow");
-    var quitEv = new EventWaitHandle(false, EventResetMode.AutoReset, "WelteMexDesktopQuit");
+    // Self-test uses its own mutex and event names, so it can run beside an installed copy without
+    // stopping it, signalling it or taking its signals.
+    string id = SelfTest != null ? "WelteMexDesktopTest" : "WelteMexDesktop";
+    var mtx = new Mutex(true, id, out first);
+    var showEv = new EventWaitHandle(false, EventResetMode.AutoReset, id + "Show");
+    var quitEv = new EventWaitHandle(false, EventResetMode.AutoReset, id + "Quit");
     string self = Application.ExecutablePath;
     string inst = Path.Combine(Home, "WelteMex.exe");
 
