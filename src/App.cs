@@ -93,7 +93,7 @@ internal static class App {
     using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) Scale = g.DpiX / 96f;
     var panel = new ChatPanel();
     var bubble = new Bubble(panel);
-    panel.Owner_ = bubble;
+    panel.Bubble = bubble;
     bubble.Show();
     if (Array.IndexOf(args, "--welcome") >= 0) bubble.Hint("Merhaba! Bana tıkla ya da Ctrl+Shift+Boşluk");
 

@@ -12,7 +12,7 @@ using Microsoft.Web.WebView2.WinForms;
 /// <summary>Yandan çıkan sohbet – weltemex.example sohbet sayfası.</summary>
 class ChatPanel : Form
 {
-    public Bubble Owner_;
+    public Bubble Bubble;
     readonly WebView2 wv;
     bool ready;
     string pending;
@@ -51,7 +51,7 @@ class ChatPanel : Form
             // other close reasons still close it.
             if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); }
         };
-        Deactivate += (s, e) => { if (Owner_ != null) Owner_.Render(); };
+        Deactivate += (s, e) => { if (Bubble != null) Bubble.Render(); };
     }
 
     protected override void OnHandleCreated(EventArgs e)
@@ -139,8 +139,8 @@ class ChatPanel : Form
 
     public void Follow()
     {
-        if (Owner_ == null) return;
-        var b = Owner_.Bounds;
+        if (Bubble == null) return;
+        var b = Bubble.Bounds;
         var wa = Screen.FromRectangle(b).WorkingArea;
         int g = (int)(6 * App.Scale);
         // The panel goes left of the bubble with a gap if it fits in the working area, otherwise

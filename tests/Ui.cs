@@ -12,12 +12,12 @@ using Xunit;
 /// <summary>Sınamaların ortak adımları.</summary>
 static class Ui
 {
-    // App.Run'daki gibi: panel, onunla yapılan balon, Owner_
+    // App.Run'daki gibi: panel, onunla yapılan balon, Bubble
     public static ChatPanel Join(out Bubble bubble)
     {
         var panel = new ChatPanel();
         bubble = new Bubble(panel);
-        panel.Owner_ = bubble;
+        panel.Bubble = bubble;
         bubble.Show();
         return panel;
     }
