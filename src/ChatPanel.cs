@@ -176,7 +176,7 @@ class ChatPanel : Form
             return;
         }
         var core = wv.CoreWebView2;
-        core.Settings.UserAgent = core.Settings.UserAgent + " WelteMexDesktop/1.0.0";
+        core.Settings.UserAgent = core.Settings.UserAgent + " WelteMexDesktop/" + App.Ver;
         core.Settings.AreDevToolsEnabled = false;
         core.Settings.IsStatusBarEnabled = false;
         core.Settings.AreDefaultContextMenusEnabled = true;   // kopyala/yapıştır için BURASI şart
